@@ -68,8 +68,8 @@ public sealed class FlyffHub
         using var rsa = RSA.Create();
         rsa.ImportParameters(new RSAParameters
         {
-            Modulus = Convert.FromBase64String("sSDkszLkch17DZTcH2iamASJ6MfpkrRdPhKZrvkU914rZvaC7jGL11N12o4awpdxIZmJqNkBNYqsg9PyBBy7BpfkvMJAQBnpRrokmXJdx+n0djV/aLU5WJm2wHtFkE+slqRw+OV7J6LdS5vDHuKYKeY865UsjcYYzAla8cTJUN1ecvrTKl2rxBMb9kSWMtuTtOIbEM0qKkIeL3hGx1GFSU7+pxpLxBUrJRYGIMYdNYyNBAiBGrk5icRnGvR7Ylk0kQUUAHg9yvEGvRObXjMIgB5VvWQwtvU65iXpX6rVpQJpZdkC5PNEPE8hbfgf2A4YMIoGYSFYgWxbJTtEDNCjnQ=="),
-            Exponent = Convert.FromBase64String("AQAB"),
+            Modulus = Convert.FromBase64String(FlyffKey.Modulus),
+            Exponent = Convert.FromBase64String(FlyffKey.Exponent),
         });
         return rsa.VerifyData(data, sig, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
     }

@@ -42,7 +42,7 @@ public partial class App : Application
     }
 
     // The folder given after --data-root, else one under local app data.
-    private static string DataRootFromArgs(string[] args)
+    internal static string DataRootFromArgs(string[] args)
     {
         var index = Array.IndexOf(args, "--data-root");
         // A trailing --data-root with no value falls back to the default folder.

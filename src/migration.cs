@@ -51,6 +51,10 @@ public static class Migration
         _ => "",
     };
 
+    // Le dossier d'un jeu sous <données> : celui que GameIdOf lui associe, sinon son id.
+    public static string GameFolderOf(string id) =>
+        new[] { "AetherionCraftAlpha", "AetherionCraft" }.FirstOrDefault(folder => GameIdOf(folder) == id) ?? id;
+
     public static string InstallDir(string dataRoot) => Path.Combine(dataRoot, "Launcher");
 
     // Vrai si cette exécution a lancé la copie migrée (elle doit alors quitter).

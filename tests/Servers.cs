@@ -67,3 +67,22 @@ static class Folder
         return path;
     }
 }
+
+static class Package
+{
+    public static byte[] Zip(params (string Name, string Text)[] entries)
+    {
+        var output = new MemoryStream();
+        using (var archive = new System.IO.Compression.ZipArchive(output, System.IO.Compression.ZipArchiveMode.Create))
+        {
+            foreach (var (name, text) in entries)
+            {
+                using var writer = new StreamWriter(archive.CreateEntry(name).Open());
+                writer.Write(text);
+            }
+        }
+        return output.ToArray();
+    }
+
+    public static string Sha(byte[] data) => Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(data));
+}

@@ -288,6 +288,7 @@ public sealed class FlyffHub
         if (!System.Net.IPAddress.TryParse(serverHost, out _))
             throw new InvalidDataException("Adresse du serveur invalide.");
         foreach (var process in Process.GetProcessesByName("Neuz"))
+        using (process)
         {
             try
             {

@@ -111,7 +111,7 @@ Say 'ancienne version relancee'
     }
 
     private static Version NormalizedCurrent =>
-        new(Current.Major, Current.Minor, Math.Max(0, Current.Build));
+        new(Current.Major, Current.Minor, Math.Max(0, Current.Build), Math.Max(0, Current.Revision));
 
     /// <summary>Essai d'écriture : crée puis supprime un fichier témoin.</summary>
     public static bool CanWriteInstallDir()
@@ -205,7 +205,8 @@ Say 'ancienne version relancee'
                     continue;
                 }
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-                entry.ExtractToFile(target);
+                // A file left in the stage by an earlier attempt is overwritten.
+                entry.ExtractToFile(target, true);
             }
         }, token);
 

@@ -168,10 +168,12 @@ public sealed class ZipGameHub
         };
         var versions = Path.Combine(Root, "versions");
         if (!Directory.Exists(versions)) return;
-        // Locked folders are left in place and retried on the next prune.
+        // Locked folders, such as a version still running, are left in place and retried on the
+        // next prune.
         foreach (var dir in Directory.GetDirectories(versions))
             if (!keep.Contains(Path.GetFileName(dir)))
-                try { Directory.Delete(dir, true); } catch (IOException) { }
+                try { Directory.Delete(dir, true); }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }
 
     /// <summary>Retour à la version précédente : le pointeur courant reprend la

@@ -83,6 +83,8 @@ public sealed class PrivateClient
         var probe = new { name, password };
         var content = new StringContent(JsonSerializer.Serialize(probe), Encoding.UTF8, "application/json");
         using var response = await http.PostAsync(address, content, token);
+        // A server error (maintenance, overload) is no refusal: it throws and the cache stays.
+        if ((int)response.StatusCode >= 500) response.EnsureSuccessStatusCode();
         var body = await response.Content.ReadAsStringAsync(token);
         // JSON null yields a default Reply whose ok is false, so it is handled like a refusal.
         var reply = JsonSerializer.Deserialize<Reply>(body) ?? new Reply();

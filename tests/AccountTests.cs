@@ -98,8 +98,10 @@ public class AccountTests
     public async Task PrivateClient_keeps_the_granted_games_for_their_account_until_a_refusal()
     {
         var refused = false;
-        using var server = new Loopback((_, _) => (200, Encoding.UTF8.GetBytes(refused
-            ? """{"ok":false}"""
+        var status = 200;
+        using var server = new Loopback((_, _) => (status, Encoding.UTF8.GetBytes(status != 200
+            ? """{"error":"maintenance"}"""
+            : refused ? """{"ok":false}"""
             : """{"ok":true,"name":"Joueur","games":[{"id":"prive","name":"Jeu privé"}]}""")));
         var root = Folder.New();
         var client = new PrivateClient(root, server.Address + "launcher-prive.php");
@@ -109,6 +111,12 @@ public class AccountTests
         Assert.Equal("prive", new PrivateClient(root, server.Address).Cached("JOUEUR").Single().id);
         Assert.Empty(client.Cached("autre"));
 
+        // A server in maintenance is no refusal: the granted games stay.
+        status = 503;
+        await Assert.ThrowsAsync<HttpRequestException>(() => client.FetchAsync("joueur", "secret-123", None));
+        Assert.Equal("prive", client.Cached("joueur").Single().id);
+
+        status = 200;
         refused = true;
         Assert.Empty(await client.FetchAsync("joueur", "secret-123", None));
         Assert.Empty(client.Cached("joueur"));

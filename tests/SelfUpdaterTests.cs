@@ -10,6 +10,8 @@ public class SelfUpdaterTests
     [Fact]
     public async Task PrepareAndRestartAsync_stages_the_package_and_starts_the_script_with_updated()
     {
+        // The installed version, written with four parts, is not offered again.
+        Assert.False(SelfUpdater.Newer(new LauncherInfo { version = SelfUpdater.Current.ToString(), url = Url }));
         var root = Folder.New();
         var package = Package.Zip(("JalveNix/" + SelfUpdater.ExeName, "nouveau"));
         var updater = new SelfUpdater(root);

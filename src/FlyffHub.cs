@@ -100,8 +100,8 @@ public sealed class FlyffHub
                 throw new InvalidDataException("Fichier de mise à jour invalide.");
             // This is the bare file name, so a protected name is skipped in any folder, e.g.
             // "Client/Data/neuz.ini" as well as "Client/neuz.ini".
-            var relInClient = rel[(rel.LastIndexOf('/') + 1)..];
-            if (Protected.Contains(relInClient)) continue;
+            var fileName = rel[(rel.LastIndexOf('/') + 1)..];
+            if (Protected.Contains(fileName)) continue;
             // Duplicates are compared ignoring case, as Windows paths are.
             if (!seen.Add(rel))
                 throw new InvalidDataException("Fichier de mise à jour répété.");

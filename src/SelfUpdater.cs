@@ -184,7 +184,7 @@ Say 'ancienne version relancee'
         await Task.Run(() =>
         {
             // Targets are compared case-insensitively, so "A.dll" and "a.dll" count as one file.
-            var seenLocal = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var seenTargets = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             long expanded = 0;
             using var archive = ZipFile.OpenRead(package);
             foreach (var entry in archive.Entries)
@@ -192,7 +192,7 @@ Say 'ancienne version relancee'
                 token.ThrowIfCancellationRequested();
                 var rel = entry.FullName.Replace('\\', '/');
                 var target = UpdateHub.Contained(stage, rel);
-                if (!seenLocal.Add(target))
+                if (!seenTargets.Add(target))
                     throw new InvalidDataException("Fichier en double dans l'archive.");
                 // This uses each entry's declared uncompressed length, capped at 2 GiB in total.
                 expanded += entry.Length;
@@ -226,7 +226,7 @@ Say 'ancienne version relancee'
         };
         // Each original argument is requoted, any "--updated" is dropped, and exactly one is
         // appended. The script strips it again when it relaunches the old version.
-        var rebornArgs = string.Join(" ",
+        var launchArgs = string.Join(" ",
             Environment.GetCommandLineArgs().Skip(1)
                 .Where(x => x != "--updated")
                 .Select(x => "\"" + x.Replace("\"", "\\\"") + "\"")) + " --updated";
@@ -239,7 +239,7 @@ Say 'ancienne version relancee'
             "-ProcId", Environment.ProcessId.ToString(),
             "-Src", src, "-Dst", InstallDir, "-Exe", ExeName,
             "-Backup", Path.Combine(dataRoot, "launcher-previous"),
-            "-Marker", Marker, "-LaunchArgs", rebornArgs,
+            "-Marker", Marker, "-LaunchArgs", launchArgs,
             "-Log", Path.Combine(dataRoot, "launcher-update.log")
         })
             start.ArgumentList.Add(argument);

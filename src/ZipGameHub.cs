@@ -113,7 +113,7 @@ public sealed class ZipGameHub
         try
         {
             long total = 0;
-            var seenSource = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var seenTargets = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             using var archive = ZipFile.OpenRead(package);
             int done = 0;
             foreach (var entry in archive.Entries)
@@ -121,7 +121,7 @@ public sealed class ZipGameHub
                 token.ThrowIfCancellationRequested();
                 var rel = entry.FullName.Replace('\\', '/');
                 var target = UpdateHub.Contained(dest, rel);
-                if (!seenSource.Add(target))
+                if (!seenTargets.Add(target))
                     throw new InvalidDataException("Fichier en double dans l'archive.");
                 total += entry.Length;
                 if (total > 8L * 1024 * 1024 * 1024) throw new InvalidDataException("Archive trop volumineuse.");

@@ -6,6 +6,7 @@ using System.IO;
 using System.Text;
 using System.Text.Json;
 using System.Security.Cryptography;
+using System.Threading.Tasks;
 
 /// <summary>
 /// The launcher's own JalveNix login, saved DPAPI-sealed so the same
@@ -116,9 +117,9 @@ public sealed class AccountVault
 
         // Not awaited, so if the process exits before the lifetime ends, the file stays until the
         // next CleanRunFolder.
-        _ = System.Threading.Tasks.Task.Run(async () =>
+        _ = Task.Run(async () =>
         {
-            await System.Threading.Tasks.Task.Delay(lifetime);
+            await Task.Delay(lifetime);
             try
             {
                 File.Delete(file);

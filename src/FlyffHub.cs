@@ -174,7 +174,7 @@ public sealed class FlyffHub
         var cache = LoadCache();
         var todo = new ConcurrentBag<Entry>();
         int checkedCount = 0;
-        var newCache = new System.Collections.Concurrent.ConcurrentDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var newCache = new ConcurrentDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         // Vérification en parallèle : cache sur mtime+taille, sinon hachage.
         await Task.Run(() => Parallel.ForEach(entries,
             new ParallelOptions { MaxDegreeOfParallelism = 4, CancellationToken = token }, e =>

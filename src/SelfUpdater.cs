@@ -3,10 +3,8 @@ using System.IO;
 using System.IO.Compression;
 using System.Net.Http;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
-using System.Windows;
+using System.Text.RegularExpressions;
 using Solvitec.Launcher;
 
 namespace JalveNix.Launcher;
@@ -140,7 +138,7 @@ Say 'ancienne version relancee'
         // The size must be 1 byte to 512 MiB, the hash 64 hex characters, and the version 2 to 4
         // numeric parts.
         if (info.bytes is < 1 or > 512L * 1024 * 1024 || info.sha256.Length != 64
-            || System.Text.RegularExpressions.Regex.IsMatch(info.version, @"^[0-9]+(\.[0-9]+){1,3}$") == false)
+            || !Regex.IsMatch(info.version, @"^[0-9]+(\.[0-9]+){1,3}$"))
             throw new InvalidDataException("Informations de mise à jour invalides.");
         // Checked before downloading, so an unwritable folder fails before any network work.
         if (!CanWriteInstallDir())

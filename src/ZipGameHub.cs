@@ -1,8 +1,7 @@
 using System.IO;
 using System.IO.Compression;
 using System.Net.Http;
-using System.Text.Json;
-using System.Windows;
+using System.Text.RegularExpressions;
 using Solvitec.Launcher;
 
 namespace JalveNix.Launcher;
@@ -30,7 +29,7 @@ public sealed class ZipGameHub
         var value = File.ReadAllText(path).Trim();
         // Only "version-8 hex" values are accepted, for example "1.4.2-0a1b2c3d". Anything else
         // reads as no version.
-        return System.Text.RegularExpressions.Regex.IsMatch(value, @"^[0-9][0-9.]*-[a-f0-9]{8}$")
+        return Regex.IsMatch(value, @"^[0-9][0-9.]*-[a-f0-9]{8}$")
             ? value : "";
     }
 
@@ -67,8 +66,8 @@ public sealed class ZipGameHub
         // The exe must be a bare file name with no slash, backslash or colon. The package is
         // limited to 2 GiB.
         if (game.bytes is < 1 or > 2048L * 1024 * 1024 || game.sha256.Length != 64
-            || System.Text.RegularExpressions.Regex.IsMatch(game.version, @"^[0-9][0-9.]*$") == false
-            || System.Text.RegularExpressions.Regex.IsMatch(game.exe, @"[\\/:]") || game.exe.Length == 0)
+            || !Regex.IsMatch(game.version, @"^[0-9][0-9.]*$")
+            || Regex.IsMatch(game.exe, @"[\\/:]") || game.exe.Length == 0)
             throw new InvalidDataException("Informations du jeu invalides.");
 
         Directory.CreateDirectory(Path.Combine(Root, "downloads"));

@@ -80,8 +80,7 @@ public sealed class PrivateClient
     // (et oublie le cache) si le compte est refusé.
     public async Task<GameInfo[]> FetchAsync(string name, string password, CancellationToken token)
     {
-        var probe = new { name, password };
-        var content = new StringContent(JsonSerializer.Serialize(probe), Encoding.UTF8, "application/json");
+        var content = new StringContent(JsonSerializer.Serialize(new { name, password }), Encoding.UTF8, "application/json");
         using var response = await http.PostAsync(address, content, token);
         // A server error (maintenance, overload) is no refusal: it throws and the cache stays.
         if ((int)response.StatusCode >= 500) response.EnsureSuccessStatusCode();
